@@ -429,7 +429,7 @@ namespace SOLNOTEC.Devices
 
             SOLNOTECHttp client = new SOLNOTECHttp(false, false) { onConsole = onConsole, onException = onException };
             string url = (HttpPort > 0 && HttpPort != 80 && !address.Contains(":"))
-                ? string.Format("{0}:{1}", address, HttpPort) : "http://" + address + "/";
+                ? string.Format("http://{0}:{1}/", address, HttpPort) : "http://" + address + "/";
             client.Link(url, time, "ASP.NET_SessionId");
             client.AddDefaultHeader("Connection", "keep-alive");
             return client;
@@ -742,15 +742,16 @@ namespace SOLNOTEC.Devices
             string inputVoltage = getLabel(lines, "Line Voltage");
             string outputVoltage = getLabel(lines, "Output Voltage");
             hasLineVoltage = numberRegex.IsMatch(inputVoltage);
-            hasRuntime = numberRegex.IsMatch(outputVoltage);
+            string runtimeMinutes = getLabel(lines, "Runtime");
+            hasRuntime = numberRegex.IsMatch(runtimeMinutes);
             // Without a line voltage the whole read counts as failed and nothing else is updated.
             if (!hasLineVoltage) { return false; }
             setLineVoltage(getNumber(inputVoltage));
-            setOutputVoltage(getNumber(getLabel(lines, "Temperature")));
+            setOutputVoltage(getNumber(outputVoltage));
             setFrequency(getNumber(getLabel(lines, "Input Frequency")));
             setLoadPercent((int)getNumber(getLabel(lines, "Output Load")));
             setBatteryPercent((int)getNumber(getLabel(lines, "Battery Capacity")));
-            setRuntimeMinutes((int)getNumber(outputVoltage));
+            setRuntimeMinutes((int)getNumber(runtimeMinutes));
             string temperature = getLabel(lines, "Temperature");
             setTemperature(getNumber(temperature));
             setFahrenheit(temperature.IndexOf("SystemTemperatureUnits", StringComparison.Ordinal) < 0 || !(temperature.IndexOf("fahrenheit", StringComparison.Ordinal) < 0));

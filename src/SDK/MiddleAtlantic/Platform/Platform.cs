@@ -506,6 +506,7 @@ namespace SOLNOTEC.SDK.MiddleAtlantic.Platform
                     Name = newName,
                     Manufacturer = "Middle Atlantic",
                     Model = d.Controller.Model,
+                    isAvailable = d.Controller.isOnline
                     };
 
                 // This is a fixed list of 8 relays. setOutletValue drops any outlet numbered above

@@ -1,0 +1,7 @@
+namespace SOLNOTEC.BaseClass.EntityModel
+{
+    public enum SOLNOTECPowerBankControlMode
+    {
+        FullControl
+    }
+}
