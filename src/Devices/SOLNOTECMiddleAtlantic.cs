@@ -486,7 +486,8 @@ namespace SOLNOTEC.Devices
                     clientReady = true;
                 }
                 string content = client.getString("AFF.aspx/INC", TransferProtocol.GetRequest);
-                if (!client.Answered) { return null; }
+                // A page whose body did not come through counts as not answered.
+                if (!client.Answered || content == null) { return null; }
                 // The login counts as good only if the INC page is valid and contains "none".
                 // Otherwise it returns false, the same as refused credentials.
                 bool success = isPageValid(client, content) && content.IndexOf("none", StringComparison.OrdinalIgnoreCase) >= 0;
