@@ -29,11 +29,10 @@ namespace SOLNOTEC.Devices
         #region parsing
         private static readonly Regex tagRegex = new Regex(@"<[^>]+>");
         /// <summary>
-        /// Group 1 is the outlet number from the quoted onclick argument, and group 2 is the button
-        /// text used as the outlet name. The named group ip2 is numbered after the unnamed groups,
-        /// so it is read as Groups[3].
+        /// Group 1 is the outlet number from the quoted onclick argument, group 2 is the button
+        /// text used as the outlet name, and the group state is the cell that shows its state.
         /// </summary>
-        private static readonly Regex outletRegex = new Regex(@"onclick=""[^""]+'(\d+)'[^""]*"">\s*(\d+)\s*</button>\s*</div>\s*</td>\s*<td[^>]*>(?<ip2>[\s\S]*?)</td>\s*</tr>", RegexOptions.IgnoreCase);
+        private static readonly Regex outletRegex = new Regex(@"onclick=""[^""]+'(\d+)'[^""]*"">\s*(\d+)\s*</button>\s*</div>\s*</td>\s*<td[^>]*>(?<state>[\s\S]*?)</td>\s*</tr>", RegexOptions.IgnoreCase);
         //a reading such as 120.0 V or 35.4 F
         private static readonly Regex numberRegex = new Regex(@"\d+(\.\d+)?");
         private static readonly Regex conditionRegex = new Regex(@"this\s+is\s+(not|close)|battery|replace|calibrat", RegexOptions.IgnoreCase);
@@ -805,7 +804,7 @@ namespace SOLNOTEC.Devices
                     }
                     // The outlet counts as on only when its cell, with tags stripped, reads
                     // exactly "checked" in any case.
-                    bool on = tagRegex.Replace(match.Groups[3].Value, string.Empty).Trim().Equals("checked", StringComparison.OrdinalIgnoreCase);
+                    bool on = tagRegex.Replace(match.Groups["state"].Value, string.Empty).Trim().Equals("checked", StringComparison.OrdinalIgnoreCase);
                     Tuple<bool, DateTime> forced;
                     if (pendingOutlets.TryGetValue(number, out forced))
                     {
