@@ -151,9 +151,9 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Also used to build the sensor names once the unit has answered.
         /// </summary>
-        public override string ToString() { return
-
-            string.IsNullOrEmpty(Name) ? "Middle Atlantic @ " + Address : Name;
+        public override string ToString()
+        {
+            return string.IsNullOrEmpty(Name) ? "Middle Atlantic @ " + Address : Name;
         }
 
         public void setConsole(Action<string> console)
@@ -406,7 +406,7 @@ namespace SOLNOTEC.Devices
                     // The 12-second one-shot is longer than the 10-second hold, so the poll it
                     // forces runs after the hold has expired. getOutlets then drops the entry and
                     // shows what the unit itself reports. Each new switch restarts this timer.
-                    outletTimer = new SOLNOTECTimer(outletTimedout, (double)12, false, false);
+                    outletTimer = new SOLNOTECTimer(outletTimedout, 12, false, false);
                     outletTimer.onConsole = onConsole;
                     outletTimer.onException = onException;
                 }

@@ -108,7 +108,7 @@ namespace SOLNOTEC.SDK.Platform
         /// <summary>Sends the trace to the console while debugging, and stops it otherwise.</summary>
         protected virtual void handleDebug()
         {
-            onConsole = debugging ? toConsole : (Action<string>)null;
+            onConsole = debugging ? toConsole : null;
             configService.onConsole = onConsole;
             lock (pairedById)
             {

@@ -26,7 +26,7 @@ namespace SOLNOTEC.SDK.MiddleAtlantic.Platform
         #region Fields
 
         private const string PlatformTitle = "Middle Atlantic Platform";
-        static SOLNOTEC.BaseClass.SOLNOTECBaseDevice device = new SOLNOTEC.BaseClass.SOLNOTECBaseDevice() { Name = "Middle Atlantic Platform", URL = "https://www.middleatlantic.com/products/power/rack-power-distribution" };
+        static SOLNOTECBaseDevice device = new SOLNOTECBaseDevice() { Name = PlatformTitle, URL = "https://www.middleatlantic.com/products/power/rack-power-distribution" };
         private volatile string[] credentials;
         private volatile bool isDisposed;
         private readonly Dictionary<string, HostEntry> hostsByAddress = new Dictionary<string, HostEntry>();
@@ -45,8 +45,8 @@ namespace SOLNOTEC.SDK.MiddleAtlantic.Platform
             public volatile int Port;
             public string DeviceId;
             public SOLNOTECMiddleAtlantic Controller;
-            public SOLNOTEC.BaseClass.SOLNOTECBaseDevice RelayDevice;
-            public SOLNOTEC.BaseClass.EntityModel.SOLNOTECPowerControllerDevice PowerController;
+            public SOLNOTECBaseDevice RelayDevice;
+            public SOLNOTECPowerControllerDevice PowerController;
             public CPLLCSDKPairedListRelays PairedRelays;
             public CPLLCSDKPairedModel PairedModel;
             public bool HasBeenSeen;
@@ -324,7 +324,7 @@ namespace SOLNOTEC.SDK.MiddleAtlantic.Platform
 
                 HostEntry j = new HostEntry() { Address = newHost };
                 j.Port = newPort;
-                j.DeviceId = "" + newHost.Replace('.', '_').Replace(':', '_');
+                j.DeviceId = newHost.Replace('.', '_').Replace(':', '_');
                 j.Controller = new SOLNOTECMiddleAtlantic();
 
                 j.Controller.onException = onException;
@@ -529,8 +529,7 @@ namespace SOLNOTEC.SDK.MiddleAtlantic.Platform
             {
             onConsole?.Invoke($"generatePowerControllerFromOutlets for {PlatformTitle} from ({d.Address}) with {outlets.Count} outlets :: ");
 
-            SOLNOTECPowerControllerDevice result = new SOLNOTECPowerControllerDevice
-                ()
+            SOLNOTECPowerControllerDevice result = new SOLNOTECPowerControllerDevice()
                 {
                 ID = d.DeviceId,
                 Name = name,
@@ -779,14 +778,14 @@ namespace SOLNOTEC.SDK.MiddleAtlantic.Platform
 
                 // The host is pointed at the fresh extension so later outlet updates reach it and
                 // not the replaced one.
-                if (fresh is CPLLCSDKPairedListRelays)
+                if (fresh is CPLLCSDKPairedListRelays relays)
                     {
-                    j.PairedRelays = (CPLLCSDKPairedListRelays)fresh;
+                    j.PairedRelays = relays;
                     }
 
-                if (fresh is CPLLCSDKPairedModel)
+                if (fresh is CPLLCSDKPairedModel model)
                     {
-                    j.PairedModel = (CPLLCSDKPairedModel)fresh;
+                    j.PairedModel = model;
                     }
                 }
             catch (Exception e)
