@@ -194,10 +194,9 @@ namespace SOLNOTEC.SDK.MiddleAtlantic.Platform
                         // All units share one set of credentials, so the login is tested only
                         // against the first listed host.
                         bool? valid = loginChecker.checkLogin(hosts[0].Key, username, password, hosts[0].Value);
-                        // Only an explicit false rejects the login. A null result passes this
-                        // test, because the null `!valid` falls through to `valid != null`, which
-                        // is false.
-                        if (!valid ?? valid != null)
+                        // Only an explicit false rejects the login. A unit that cannot be
+                        // reached (null) does not.
+                        if (valid == false)
                             {
                             CPLLCIO.invalidUsernamePassword(errorConfigurationItems(), getConfigService());
                             return handleApplyConfigurationItemsReturn();
