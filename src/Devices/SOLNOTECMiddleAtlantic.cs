@@ -222,12 +222,12 @@ namespace SOLNOTEC.Devices
                 httpClient = getClient(Address, timeoutSeconds);
                 if (onBegin != null) { onBegin(); }
 
-                bool state;
+                bool newClient;
                 bool success = false;
                 bool? response;
                 try
                 {
-                    response = loginClient(httpClient, loginName, loginPassword, out state);
+                    response = loginClient(httpClient, loginName, loginPassword, out newClient);
                     // Holds pollLock so that a timer or a Refresh cannot interleave with the first
                     // read.
                     lock (pollLock)
@@ -294,11 +294,11 @@ namespace SOLNOTEC.Devices
                 string url = (port > 0 && port != 80) ? string.Format("{0}:{1}", address, port) : address;
                 using (SOLNOTECHttp test = getClient(url, checkSeconds))
                 {
-                    bool state;
-                    bool? success = loginClient(test, login, password == null ? string.Empty : password, out state);
+                    bool newClient;
+                    bool? success = loginClient(test, login, password == null ? string.Empty : password, out newClient);
                     // When the login got past the redirects, the session is pinged before the
                     // throwaway client is disposed.
-                    if (state) { pollClient(test); }
+                    if (newClient) { pollClient(test); }
                     return success;
                 }
             }
@@ -604,8 +604,8 @@ namespace SOLNOTEC.Devices
                     }
                     if (reloggedIn) { break; }
                     reloggedIn = true;
-                    bool needsClientWatch;
-                    bool? success = loginClient(httpClient, loginName, loginPassword, out needsClientWatch);
+                    bool newClient;
+                    bool? success = loginClient(httpClient, loginName, loginPassword, out newClient);
                     if (!success.HasValue) { return null; }
                     if (success == false)
                     {

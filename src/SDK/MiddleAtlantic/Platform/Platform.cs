@@ -286,15 +286,15 @@ namespace SOLNOTEC.SDK.MiddleAtlantic.Platform
             {
             List<KeyValuePair<string, int>> result = new List<KeyValuePair<string, int>>();
 
-            foreach (string raw1 in raw.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (string entry in raw.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                string[] raw2 = raw1.Trim().Split(new[] { ':' });
+                string[] parts = entry.Trim().Split(new[] { ':' });
 
-                string ip = raw2[0].Trim();
+                string ip = parts[0].Trim();
                 int port = 0;
                 // Entries with an empty address, such as ":80", are skipped.
                 if (ip == string.Empty) continue;
-                if ((raw2.Length > 1) && !int.TryParse(raw2[1], out port))
+                if ((parts.Length > 1) && !int.TryParse(parts[1], out port))
                     {
                     port = 0;
                     }
@@ -364,12 +364,12 @@ namespace SOLNOTEC.SDK.MiddleAtlantic.Platform
                     // e.g. "admin:pw:30". If it matches the last link, this call returns without
                     // relinking. handleNewHostInformation clears the signature when the port
                     // changes or a host is reactivated, which forces a new link.
-                    string pollingConfig = $"{userPass[0]}:{userPass[1]}:{pollingSeconds}";
-                    if (pollingConfig == j.LinkSignature)
+                    string signature = $"{userPass[0]}:{userPass[1]}:{pollingSeconds}";
+                    if (signature == j.LinkSignature)
                         {
                         return;
                         }
-                    j.LinkSignature = pollingConfig;
+                    j.LinkSignature = signature;
 
                     j.Controller.pollingSeconds = pollingSeconds;
                     // Port 0 means no port was given, so 80 is used.
@@ -478,34 +478,34 @@ namespace SOLNOTEC.SDK.MiddleAtlantic.Platform
                 }
             }
 
-        IPlatformExtension generatePowerInformationFromOutlets(HostEntry d)
+        IPlatformExtension generatePowerInformationFromOutlets(HostEntry j)
             {
-            onConsole?.Invoke($"generatePowerInformationFromOutlets for {PlatformTitle} from ({d.Address}) :: useNativePower: {useNativePower}");
+            onConsole?.Invoke($"generatePowerInformationFromOutlets for {PlatformTitle} from ({j.Address}) :: useNativePower: {useNativePower}");
 
             List<MiddleAtlanticOutlet> outlets =
-                d.Controller.Outlets.Values.OrderBy(o => o.Number).ToList();
+                j.Controller.Outlets.Values.OrderBy(o => o.Number).ToList();
 
             // The display name is the controller's string form.
-            string newName = $"{d.Controller}";
+            string newName = $"{j.Controller}";
 
             if (useNativePower)
                 {
-                SOLNOTECPowerControllerDevice device = generatePowerControllerFromOutlets(d, newName, outlets);
+                SOLNOTECPowerControllerDevice device = generatePowerControllerFromOutlets(j, newName, outlets);
                 CPLLCSDKPairedModel pow = new CPLLCSDKPairedModel(this, device, Definitions.DeviceUxCategory.PowerController, extension => device, isDebugging());
-                d.PowerController = device;
-                d.PairedModel = pow;
-                d.PairedRelays = null;
+                j.PowerController = device;
+                j.PairedModel = pow;
+                j.PairedRelays = null;
                 return pow;
                 }
             else
                 {
                 SOLNOTECBaseDevice device = new SOLNOTECBaseDevice()
                     {
-                    ID = d.DeviceId,
+                    ID = j.DeviceId,
                     Name = newName,
                     Manufacturer = "Middle Atlantic",
-                    Model = d.Controller.Model,
-                    isAvailable = d.Controller.isOnline
+                    Model = j.Controller.Model,
+                    isAvailable = j.Controller.isOnline
                     };
 
                 // This is a fixed list of 8 relays. setOutletValue drops any outlet numbered above
@@ -517,24 +517,24 @@ namespace SOLNOTEC.SDK.MiddleAtlantic.Platform
                     setOutletValue(pow, o);
                     }
 
-                d.RelayDevice = device;
-                d.PairedRelays = pow;
-                d.PairedModel = null;
+                j.RelayDevice = device;
+                j.PairedRelays = pow;
+                j.PairedModel = null;
                 return pow;
                 }
             }
 
-        SOLNOTECPowerControllerDevice generatePowerControllerFromOutlets(HostEntry d, string name, List<MiddleAtlanticOutlet> outlets)
+        SOLNOTECPowerControllerDevice generatePowerControllerFromOutlets(HostEntry j, string name, List<MiddleAtlanticOutlet> outlets)
             {
-            onConsole?.Invoke($"generatePowerControllerFromOutlets for {PlatformTitle} from ({d.Address}) with {outlets.Count} outlets :: ");
+            onConsole?.Invoke($"generatePowerControllerFromOutlets for {PlatformTitle} from ({j.Address}) with {outlets.Count} outlets :: ");
 
             SOLNOTECPowerControllerDevice result = new SOLNOTECPowerControllerDevice()
                 {
-                ID = d.DeviceId,
+                ID = j.DeviceId,
                 Name = name,
                 Manufacturer = "Middle Atlantic",
-                Model = d.Controller.Model,
-                isAvailable = d.Controller.isOnline
+                Model = j.Controller.Model,
+                isAvailable = j.Controller.isOnline
                 };
 
             SOLNOTECPowerBankContainer powerBanks = result.Capabilities.powerBankContainer;
@@ -552,7 +552,7 @@ namespace SOLNOTEC.SDK.MiddleAtlantic.Platform
                     ID = o.ID,
                     Name = o.Name,
                     Manufacturer = "Middle Atlantic",
-                    Model = d.Controller.Model,
+                    Model = j.Controller.Model,
                     isAvailable = o.isAvailable,
                     };
 
@@ -572,12 +572,12 @@ namespace SOLNOTEC.SDK.MiddleAtlantic.Platform
                     step = 1
                     };
 
-                bnkFunc.onOn = () => turnOutletOnOrOff(d, outlet, true);
-                bnkFunc.onOff = () => turnOutletOnOrOff(d, outlet, false);
+                bnkFunc.onOn = () => turnOutletOnOrOff(j, outlet, true);
+                bnkFunc.onOff = () => turnOutletOnOrOff(j, outlet, false);
                 // The toggle reads the last polled state. An outlet not yet reported counts as
                 // off, so toggling it sends on.
-                bnkFunc.onToggle = () => turnOutletOnOrOff(d, outlet, !isOutletOn(d, outlet));
-                bnkFunc.onCyclePower = () => cyclePowerOnOutlet(d, outlet, bnkFunc);
+                bnkFunc.onToggle = () => turnOutletOnOrOff(j, outlet, !isOutletOn(j, outlet));
+                bnkFunc.onCyclePower = () => cyclePowerOnOutlet(j, outlet, bnkFunc);
 
                 SOLNOTECDeviceComponentLabel lab = bank.Capabilities.deviceComponentLabel;
                 lab.number = outlet;
