@@ -18,7 +18,7 @@ namespace SOLNOTEC.Devices
         public bool isActive { get; private set; }
 
         /// <summary>True when the state changed.</summary>
-        public bool setOnBattery(bool state)
+        public bool setActive(bool state)
         {
             if (state == isActive) { return false; }
             if (onConsole != null) { onConsole(string.Format("Middle Atlantic : {0} : {1}", Name, state)); }

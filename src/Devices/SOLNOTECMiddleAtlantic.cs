@@ -847,8 +847,8 @@ namespace SOLNOTEC.Devices
             bool batteryLow = conditionRegex.IsMatch(Condition) || (onBattery && hasRuntime && lowRuntimeMinutes > 0 && RuntimeMinutes <= lowRuntimeMinutes);
             if (onConsole != null) { onConsole(string.Format("Middle Atlantic : setCondition : onBattery={0} batteryLow={1}", onBattery, batteryLow)); }
             List<SOLNOTECBaseDevice> items = new List<SOLNOTECBaseDevice>();
-            if (OnBattery.setOnBattery(onBattery)) { items.Add(OnBattery); }
-            if (BatteryLow.setOnBattery(batteryLow)) { items.Add(BatteryLow); }
+            if (OnBattery.setActive(onBattery)) { items.Add(OnBattery); }
+            if (BatteryLow.setActive(batteryLow)) { items.Add(BatteryLow); }
             updateDevices(items);
         }
 
